@@ -45,8 +45,8 @@ namespace Tests
             Assert.Equal(B + "\r" + A + "\r", Text(args));
 
             string named = Text(Run(BundleOf("/scripts/a.js,/scripts/b.js", "&n=1&d=1")));
-            Assert.StartsWith("define(\"" + Root + "/scripts/a.js" + "\", function", named);
-            Assert.Contains(B + "\ndefine(\"" + Root + "/scripts/b.js" + "\", function () {});", named);
+            Assert.StartsWith("define(\"" + Root + "/scripts/a.js\", function", named);
+            Assert.Contains(B + "\ndefine(\"" + Root + "/scripts/b.js\", function () {});", named);
         }
 
         [Fact]
@@ -68,48 +68,32 @@ namespace Tests
         }
 
         [Fact]
-        public void CachedBundle_IsAnsweredFromTheTempFolder()
-        {
-            string request = BundleOf("/scripts/a.js", "&c=1");
-            var first = Run(request);
-            Assert.Equal(A + "\r", Text(first));
-            var second = Run(request);
-            Assert.IsAssignableFrom<Stream>(second.Content);
-            Assert.Equal(A + "\r", Text(second));
-            Assert.Equal(first.LastModified, second.LastModified);
-            Assert.True(Run(request, r => r.IfNoneMatch = first.ETag.ToString()).NotModified);
-        }
-
-        [Fact]
-        public void CachedBundle_NotModifiedByDate_RebuiltOnNoCache()
+        public void CachedBundle_IsAnsweredFromTheTempFolder_UntilNoCache()
         {
             Write("scripts/n.js", "1");
             string request = BundleOf("/scripts/n.js", "&c=1");
             var first = Run(request);
+            Assert.Equal("1\r", Text(first));
+            Write("scripts/n.js", "2");
+            var cached = Run(request);
+            Assert.Equal("1\r", Text(cached));
+            Assert.Equal(first.LastModified, cached.LastModified);
+            Assert.True(Run(request, r => r.IfNoneMatch = first.ETag.ToString()).NotModified);
             Assert.True(Run(request, r => r.IfModifiedSince = first.LastModified).NotModified);
             Assert.Equal("1\r", Text(Run(request, r => r.IfModifiedSince = first.LastModified.AddSeconds(-1))));
-
-            Write("scripts/n.js", "2");
-            Assert.Equal("1\r", Text(Run(request)));
             Assert.Equal("2\r", Text(Run(request, r => r.NoCache = true)));
             Assert.Equal("2\r", Text(Run(request)));
         }
 
         [Fact]
-        public void Controls_ServesOneFileWithItsDateAndTag()
+        public void Controls_ServesOneFile_NotModifiedByTagOrDate_MissingFileUnset()
         {
             var args = Run("scripts/a.js?v=1");
             Assert.False(args.Aborted);
             Assert.Equal(A, Text(args));
             Assert.Equal(File.GetLastWriteTimeUtc(Root + "/scripts/a.js"), args.LastModified);
             Assert.True(Run("scripts/a.js", r => r.IfNoneMatch = args.ETag.ToString()).NotModified);
-        }
-
-        [Fact]
-        public void Controls_NotModifiedByDate_MissingFileUnset()
-        {
-            DateTime lastModified = File.GetLastWriteTimeUtc(Root + "/scripts/a.js");
-            Assert.True(Run("scripts/a.js", r => r.IfModifiedSince = lastModified).NotModified);
+            Assert.True(Run("scripts/a.js", r => r.IfModifiedSince = args.LastModified).NotModified);
             var missing = Run("scripts/missing.js");
             Assert.Null(missing.Content);
             Assert.False(missing.NotModified);

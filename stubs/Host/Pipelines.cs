@@ -40,7 +40,7 @@ namespace Sitecore.Resources.Pipelines.ResolveScript
         /// <summary>Gets the tag of the answer.</summary>
         public ETag ETag { get; private set; }
 
-        /// <summary>Gets or sets whether the client asked not to be answered from a cache.</summary>
+        /// <summary>Gets or sets whether the request says no-cache.</summary>
         public bool NoCache { get; set; }
 
         /// <summary>Gets or sets the request's If-Modified-Since, in UTC.</summary>
@@ -71,7 +71,7 @@ namespace Sitecore.Resources.Pipelines.ResolveScript
             NotModified = true;
         }
 
-        /// <summary>False only when If-Modified-Since is at or after lastModified, in whole seconds.</summary>
+        /// <summary>False when If-Modified-Since is at or after lastModified, in seconds.</summary>
         public bool IsContentModified(DateTime lastModified)
         {
             return IfModifiedSince == null || IfModifiedSince.Value < lastModified.AddTicks(-(lastModified.Ticks % TimeSpan.TicksPerSecond));
@@ -84,7 +84,7 @@ namespace Sitecore.Resources.Pipelines.ResolveScript
         }
     }
 
-    /// <summary>A tag built from the values and files that make up an answer.</summary>
+    /// <summary>A tag of the values and files of an answer.</summary>
     public class ETag
     {
         private string value;
@@ -149,7 +149,7 @@ namespace Sitecore.Resources.Pipelines.ResolveScript
         {
             private static readonly Regex AnonymousDefine = new Regex(@"define\(\s*(?=[^""'\s])");
 
-            /// <summary>Returns the file's text, "" for a missing file, and adds the file to the tag.</summary>
+            /// <summary>Returns the file's text and adds the file to the tag.</summary>
             public static string ReadResolvedScriptFile(string fileName, ETag etag)
             {
                 if (!FileUtil.FileExists(fileName))

@@ -9,7 +9,7 @@ namespace Sitecore
     /// <summary>Converts setting values.</summary>
     public static class MainUtil
     {
-        /// <summary>"1" or "true" is true, "0" or "false" is false, anything else the default.</summary>
+        /// <summary>Reads "1"/"true" and "0"/"false", else the default.</summary>
         public static bool GetBool(string value, bool defaultValue)
         {
             return value == "1" || value == "true" || (value != "0" && value != "false" && defaultValue);
@@ -30,7 +30,7 @@ namespace Sitecore.Data
             this.guid = guid;
         }
 
-        /// <summary>Returns the 32 hex digits of the guid, upper case.</summary>
+        /// <summary>Returns the guid's hex digits.</summary>
         public override string ToString()
         {
             return guid.ToString("N").ToUpperInvariant();
@@ -43,7 +43,7 @@ namespace Sitecore.Diagnostics
     /// <summary>Argument checks.</summary>
     public static class Assert
     {
-        /// <summary>Throws an ArgumentNullException when the argument is null.</summary>
+        /// <summary>Throws when the argument is null.</summary>
         public static void ArgumentNotNull(object argument, string argumentName)
         {
             if (argument == null)
@@ -78,7 +78,7 @@ namespace Sitecore.IO
     /// <summary>File access relative to the site root, which is the current directory.</summary>
     public static class FileUtil
     {
-        /// <summary>Returns a path under the site root as it is and maps any other, virtual path onto the site root.</summary>
+        /// <summary>Maps a virtual path onto the site root; a path under it stays.</summary>
         public static string MapPath(string path)
         {
             string root = Directory.GetCurrentDirectory();
@@ -138,7 +138,7 @@ namespace Sitecore.Text
             query = index < 0 ? string.Empty : url.Substring(index + 1);
         }
 
-        /// <summary>Gets the raw, still encoded value of a query parameter, null when absent.</summary>
+        /// <summary>Gets the raw value of a query parameter, null when absent.</summary>
         public string this[string key]
         {
             get
@@ -163,7 +163,7 @@ namespace Sitecore.Xml
     /// <summary>Xml helpers.</summary>
     public static class XmlUtil
     {
-        /// <summary>Gets the value of the node's attribute, null when the node lacks it.</summary>
+        /// <summary>Gets the attribute's value, null when absent.</summary>
         public static string GetAttribute(string name, XmlNode node)
         {
             return node.Attributes?[name]?.Value;
