@@ -149,7 +149,7 @@ namespace Sitecore.Resources.Pipelines.ResolveScript
         {
             private static readonly Regex AnonymousDefine = new Regex(@"define\(\s*(?=[^""'\s])");
 
-            /// <summary>Returns the file's text and adds the file to the tag.</summary>
+            /// <summary>Returns the file's text, "" when missing, and adds the file to the tag.</summary>
             public static string ReadResolvedScriptFile(string fileName, ETag etag)
             {
                 if (!FileUtil.FileExists(fileName))
