@@ -25,9 +25,10 @@ namespace Example
                 object processor = Activator.CreateInstance(Type.GetType(node.GetAttribute("type"), true));
                 foreach (XmlElement list in node.SelectNodes("*[@method]"))
                 {
+                    var method = processor.GetType().GetMethod(list.GetAttribute("method"));
                     foreach (XmlNode child in list.ChildNodes)
                     {
-                        processor.GetType().GetMethod(list.GetAttribute("method")).Invoke(processor, new object[] { child });
+                        method.Invoke(processor, new object[] { child });
                     }
                 }
 
@@ -61,7 +62,7 @@ namespace Example
 
                 HttpListenerResponse response = context.Response;
                 response.StatusCode = args.NotModified ? 304 : args.Content != null ? 200 : 404;
-                if (!args.NotModified && args.Content != null)
+                if (response.StatusCode == 200)
                 {
                     response.AddHeader("Last-Modified", args.LastModified.ToString("r"));
                     response.AddHeader("ETag", "\"" + args.ETag + "\"");
