@@ -101,8 +101,9 @@ namespace Tests
 
         private static void Write(string name, string text)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(Root, name)));
-            File.WriteAllText(Path.Combine(Root, name), text);
+            string path = Path.Combine(Root, name);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, text);
         }
 
         private static string BundleOf(string files, string options = "")
