@@ -45,7 +45,7 @@ namespace Sitecore.Support.Resources.Pipelines.ResolveScript
             {
                 Assert.ArgumentNotNull(folder, "folder");
 
-                Folder = FileUtil.MapPath(folder);
+                Folder = FileUtil.MapPath(folder).TrimEnd('/', '\\') + Path.DirectorySeparatorChar;
                 Extensions = new List<string>();
 
                 // Null or empty leaves the list empty, which the bundle check treats as allowing
@@ -60,7 +60,7 @@ namespace Sitecore.Support.Resources.Pipelines.ResolveScript
                 {
                     // Stored with a leading dot, so "js, userfile" becomes ".js" and ".userfile"
                     // and matches only a real extension suffix.
-                    Extensions.Add('.' + extension.Trim());
+                    Extensions.Add('.' + extension.Trim().ToLowerInvariant());
                 }
             }
         }
@@ -120,12 +120,16 @@ namespace Sitecore.Support.Resources.Pipelines.ResolveScript
             }
             // With no configured folders, the whole site root is allowed but only for ".js" files.
             // This entry is added once and stays in the shared static list.
-            if (AllowedFiles.Count == 0)
+            lock (AllowedFiles)
             {
-                AllowedFiles.Add(new AllowedFile("/", "js"));
+                if (AllowedFiles.Count == 0)
+                {
+                    AllowedFiles.Add(new AllowedFile("/", "js"));
+                }
             }
 
             List<string> addedFiles = new List<string>();
+            List<string> requestedFiles = new List<string>();
             foreach (string file in files.Split(','))
             {
                 string fileName = file.Trim();
@@ -136,16 +140,18 @@ namespace Sitecore.Support.Resources.Pipelines.ResolveScript
                 }
 
                 string physicalFileName;
+                // Only the path that WriteScript reads is checked: the part after the pipe of "module|path".
+                int pipeIndex = fileName.IndexOf('|');
                 try
                 {
                     // Lowercasing before mapping makes the duplicate check and folder comparison
                     // independent of the requested casing.
-                    physicalFileName = FileUtil.MapPath(fileName.ToLowerInvariant());
+                    physicalFileName = FileUtil.MapPath((pipeIndex > 0 ? fileName.Substring(pipeIndex + 1) : fileName).ToLowerInvariant());
                     // GetFullPath resolves ".." segments, so a path such as "/x/../../y" is
                     // compared to the allowed folders by where it really points.
                     physicalFileName = Path.GetFullPath(physicalFileName);
                 }
-                catch (HttpException)
+                catch (Exception e) when (e is HttpException || e is ArgumentException || e is NotSupportedException)
                 {
                     //Ignore invalid paths
                     continue;
@@ -157,11 +163,12 @@ namespace Sitecore.Support.Resources.Pipelines.ResolveScript
                 if (AllowedFiles.FindAll(af=>physicalFileName.StartsWith(af.Folder, StringComparison.InvariantCultureIgnoreCase)).Any(af => ((af.Extensions.Count == 0 || af.Extensions.Exists(physicalFileName.EndsWith)) && physicalFileName.StartsWith(af.Folder, StringComparison.InvariantCultureIgnoreCase))) && !addedFiles.Contains(physicalFileName))
                 {
                     addedFiles.Add(physicalFileName);
+                    requestedFiles.Add(fileName);
                 }
             }
 
             var output = new StringBuilder();
-            foreach (string file in addedFiles)
+            foreach (string file in requestedFiles)
             {
                 WriteScript(output, args.ETag, file, injectRequireName, injectDefine);
             }

@@ -28,6 +28,7 @@ namespace Tests
             Write("scripts/c.txt", "c");
             Write("lib/l.txt", "l");
             Write("secret.js", "s");
+            Write("scripts-old/o.js", "o");
             Directory.SetCurrentDirectory(Root);
             var config = new XmlDocument();
             config.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ScriptProcessors.config"));
@@ -44,16 +45,16 @@ namespace Tests
             Assert.True(args.Aborted);
             Assert.Equal(B + "\r" + A + "\r", Text(args));
 
-            string named = Text(Run(BundleOf("/scripts/a.js,/scripts/b.js", "&n=1&d=1")));
-            Assert.StartsWith("define(\"" + Root + "/scripts/a.js\", function", named);
-            Assert.Contains(B + "\ndefine(\"" + Root + "/scripts/b.js\", function () {});", named);
+            string named = Text(Run(BundleOf("/scripts/a.js,m|/scripts/b.js", "&n=1&d=1")));
+            Assert.StartsWith("define(\"/scripts/a.js\", function", named);
+            Assert.Contains(B + "\ndefine(\"m\", function () {});", named);
         }
 
         [Fact]
         public void AllowedFiles_LeaveOutOtherPathsAndRepeats()
         {
             string files = string.Join(",", "/scripts/../secret.js", "/scripts/../../secret.js", Root + "/secret.js",
-                Root + "/scripts/../secret.js", "c:/scripts/a.js", "/scripts/c.txt", "", " ",
+                Root + "/scripts/../secret.js", "c:/scripts/a.js", "/scripts/c.txt", "/scripts-old/o.js", "", " ",
                 "/scripts/a.js", "/SCRIPTS/A.JS", Root + "/scripts/a.js");
             Assert.Equal(A + "\r", Text(Run(BundleOf(files))));
         }
