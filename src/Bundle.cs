@@ -253,8 +253,8 @@ namespace Sitecore.Support.Resources.Pipelines.ResolveScript
             int pipeIndex = fileName.IndexOf('|');
             if (pipeIndex > 0)
             {
-                moduleName = Sitecore.Extensions.StringExtensions.StringExtensions.Left(fileName, pipeIndex);
-                fileName = Sitecore.Extensions.StringExtensions.StringExtensions.Mid(fileName, pipeIndex + 1);
+                moduleName = fileName.Left(pipeIndex);
+                fileName = fileName.Mid(pipeIndex + 1);
             }
 
             string content = ClientHost.Scripts.ReadResolvedScriptFile(fileName, etag);
