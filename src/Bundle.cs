@@ -32,7 +32,7 @@ namespace Sitecore.Support.Resources.Pipelines.ResolveScript
             /// </summary>
             public string Folder { get; private set; }
             /// <summary>
-            /// Gets the extentions 
+            /// Gets the extensions
             /// </summary>
             public List<string> Extensions { get; private set; }
 
