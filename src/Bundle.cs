@@ -146,7 +146,7 @@ namespace Sitecore.Support.Resources.Pipelines.ResolveScript
                 {
                     // Lowercasing before mapping makes the duplicate check and folder comparison
                     // independent of the requested casing.
-                    physicalFileName = FileUtil.MapPath((pipeIndex > 0 ? fileName.Substring(pipeIndex + 1) : fileName).ToLowerInvariant());
+                    physicalFileName = FileUtil.MapPath((pipeIndex > 0 ? fileName.Mid(pipeIndex + 1) : fileName).ToLowerInvariant());
                     // GetFullPath resolves ".." segments, so a path such as "/x/../../y" is
                     // compared to the allowed folders by where it really points.
                     physicalFileName = Path.GetFullPath(physicalFileName);
